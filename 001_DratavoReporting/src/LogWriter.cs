@@ -33,9 +33,6 @@ namespace Dratavo.Reporting
                 rootLogPath = System.IO.Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     @"BrameNia", @"CrashLogs");
-                // This call is not guarded, so a failure here propagates to the caller instead of
-                // producing a message.
-                Directory.CreateDirectory(rootLogPath);
             }
 
             // The timestamp has one-second resolution, so two crashes of the same app within a
@@ -44,6 +41,9 @@ namespace Dratavo.Reporting
                             appName + @"-ExceptionLog-" + DateTime.Now.ToString(@"yyyyMMddTHHmmss") + @".txt");
             try
             {
+                // The fallback folder is created here, so a failure to create it also gives the
+                // message below.
+                Directory.CreateDirectory(rootLogPath);
                 System.IO.File.WriteAllText(errLogPath, ex.ToString());
             }
             catch

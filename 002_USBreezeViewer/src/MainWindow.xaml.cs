@@ -195,6 +195,9 @@ namespace USBreezeViewer
             UseLayoutRounding = true;
 
             // Set GUI version from build version
+#if DEBUG
+            _isDevelopmentBuild = true;
+#endif
             GuiVersionLbl.Content = Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
             if (_isDevelopmentBuild)
             {
