@@ -43,7 +43,6 @@ namespace OxyPlot.Wpf
                 // Both enums list left, middle, right and the X buttons in order; OxyPlot's starts
                 // with None.
                 ChangedButton = (OxyMouseButton)(e.ChangedButton + 1),
-                ClickCount = e.ClickCount,
                 Position = new ScreenPoint(position.X, position.Y)
             });
         }

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Win32.SafeHandles;
-using USBreezeViewer;
 using Xunit;
 
 namespace USBreezeViewer.Tests
