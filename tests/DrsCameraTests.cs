@@ -45,6 +45,8 @@ namespace USBreezeViewer.Tests
         [Theory]
         [InlineData(new byte[] { 0xFF, 0x01, 0x45, 0x02, 0x12, 0x34, 0x72 }, 0x1234)]
         [InlineData(new byte[] { 0x01, 0x04, 0x00, 0x00, 0x00, 0xFB }, -1)]
+        [InlineData(new byte[0], -2)]
+        [InlineData(new byte[] { 0x02, 0x02, 0x02, 0x02, 0x02, 0x02 }, -2)]
         public async Task ReadNonVolatileParsesTheReply(byte[] reply, int expected)
         {
             using (var camera = new FakeCamera())

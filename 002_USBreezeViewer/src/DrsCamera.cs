@@ -158,38 +158,42 @@ namespace USBreezeViewer
             // Stale bytes are discarded first so an earlier reply is not parsed as this one.
             _port.ReadExisting();
             _port.Write(frame, 0, frame.Length);
-            while (_port.BytesToRead < 6)
+            // A camera that sends no full reply within half a second is asked again.
+            for (var wait = 0; _port.BytesToRead < 6; wait++)
             {
+                if (wait == 10) return ReadNonVolatile(paramId, ++retry);
                 System.Threading.Thread.Sleep(50);
             }
             byte[] response;
             while (true)
             {
                 response = new byte[256];
+                int count;
                 try
                 {
                     _port.ReadTimeout = 100;    //Hangs here
-                    _port.Read(response, 0, _port.BytesToRead);
+                    count = _port.Read(response, 0, _port.BytesToRead);
                 }
                 catch
                 {
                     // A read timeout restarts the whole request with the retry count raised.
                     return ReadNonVolatile(paramId, ++retry);
                 }
-                if (response.Length == 0)
+                // An empty read means the reply held neither marker, so the request is sent again.
+                if (count == 0)
                 {
                     return ReadNonVolatile(paramId, ++retry);
                 }
-                if (response.Length >= 6)
+                if (count >= 6)
                 {
-                    for (int i = 0; i < response.Length; i++)
+                    for (int i = 0; i < count; i++)
                     {
                         // Only a 0x01 followed by 0x45 yields a value, and any other byte pair is
                         // skipped.
                         if (response[i] == 0x01)
                         {
                             //Take care to look forward so incidental 0x01 bytes aren't evaluated
-                            if (i + 5 < response.Length && response[i + 1] == 0x45)
+                            if (i + 5 < count && response[i + 1] == 0x45)
                             {
                                 // The value is sent high byte first. Bytes 0x12 0x34 give 0x1234,
                                 // which is 4660.

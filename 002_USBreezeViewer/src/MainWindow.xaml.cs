@@ -237,7 +237,7 @@ namespace USBreezeViewer
 
         private void MainWindow_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Escape)
+            if (e.Key == Key.Escape && _isFullscreen)
             {
                 _isFullscreen = false;
                 ToggleFullscreen(_isFullscreen);
@@ -842,7 +842,14 @@ namespace USBreezeViewer
             Fx3FwLbl.Content = "--";
             _burstCaptureActive = false;
             _intervalCaptureActive = false;
+            _intervalTokenSource?.Cancel();
             _recordVideo = false;
+            if (_burstCount > 0)
+            {
+                // The waiting burst task is released and saves the frames taken so far.
+                _burstCount = 0;
+                _burstEvent.Set();
+            }
             _burstFrames = null;
         }
 
@@ -1205,7 +1212,7 @@ namespace USBreezeViewer
                 }
                 catch (Exception)
                 {
-                    // Ignore
+                    UpdateStatusLbl("Failed to read parameter");
                 }
             }
         }
@@ -1233,7 +1240,7 @@ namespace USBreezeViewer
                 }
                 catch (Exception)
                 {
-                    // Ignore
+                    UpdateStatusLbl("Failed to set parameter");
                 }
             }
         }
@@ -1430,6 +1437,7 @@ namespace USBreezeViewer
             // The list is sized from the previous _burstCount because the new count is assigned on
             // the next line. The capacity does not limit how many items can be added.
             _burstFrames = new List<Mat>(_burstCount);
+            var burstFrames = _burstFrames;
             // Setting a count above zero makes the capture loop start adding frames, so
             // _burstFrames must already exist.
             _burstCount = burstCount;
@@ -1443,7 +1451,7 @@ namespace USBreezeViewer
 
                 var savedImageCount = 0;
 
-                foreach (var frame in _burstFrames)
+                foreach (var frame in burstFrames)
                 {
                     // Each name is checked against existing files, so repeated frames get _1, _2
                     // and so on.
@@ -1467,8 +1475,12 @@ namespace USBreezeViewer
                 if (savedImageCount == burstCount) UpdateStatusLbl($"{burstCount} image burst saved");
                 else UpdateStatusLbl($"Failed to save images to {filePath}");
             });
-            _recordingWindow.BurstBtn.IsEnabled = true;
-            _recordingWindow.IntervalBtn.IsEnabled = true;
+            // The recording window may have been closed while the burst was saved.
+            if (_recordingWindow != null)
+            {
+                _recordingWindow.BurstBtn.IsEnabled = true;
+                _recordingWindow.IntervalBtn.IsEnabled = true;
+            }
             _burstCaptureActive = false;
         }
 
@@ -1503,8 +1515,11 @@ namespace USBreezeViewer
                     }
                 });
                 
-                _recordingWindow.BurstBtn.IsEnabled = true;
-                _recordingWindow.IntervalBtn.Content = "Capture interval";
+                if (_recordingWindow != null)
+                {
+                    _recordingWindow.BurstBtn.IsEnabled = true;
+                    _recordingWindow.IntervalBtn.Content = "Capture interval";
+                }
                 _intervalCaptureActive = false;
             }
             else
@@ -1524,6 +1539,7 @@ namespace USBreezeViewer
                     if (_videoWriter != null && _videoWriter.IsOpened() && _frames.TryDequeue(out Mat frame))
                     {
                         _videoWriter.Write(frame);
+                        frame.Dispose();
                         continue;
                     }
                 }
@@ -1553,6 +1569,7 @@ namespace USBreezeViewer
                         UnmanagedMemoryStream unmanagedMemoryStream = new UnmanagedMemoryStream(frame.DataPointer, frame.Cols * frame.Rows * 2);
                         unmanagedMemoryStream.CopyTo(_videoFile);
                         unmanagedMemoryStream.Dispose();
+                        frame.Dispose();
                         continue;
                     }
                 }
