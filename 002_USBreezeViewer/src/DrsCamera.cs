@@ -179,7 +179,8 @@ namespace USBreezeViewer
                     // A read timeout restarts the whole request with the retry count raised.
                     return ReadNonVolatile(paramId, ++retry);
                 }
-                // An empty read means the reply held neither marker, so the request is sent again.
+                // Nothing more arrived after a reply that held neither marker, so the request is
+                // sent again.
                 if (count == 0)
                 {
                     return ReadNonVolatile(paramId, ++retry);
