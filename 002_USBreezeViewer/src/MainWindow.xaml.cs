@@ -652,7 +652,7 @@ namespace USBreezeViewer
             // Force DirectShow backend
             _videoCapture = new VideoCapture(videoSourceIndex, VideoCaptureAPIs.DSHOW);
             // Request Y16 frames and disable conversion to RGB
-            _videoCapture.Set(VideoCaptureProperties.FourCC, (int) FourCC.FromString("Y16 "));
+            _videoCapture.Set(VideoCaptureProperties.FourCC, FourCC.FromString("Y16 "));
             _videoCapture.Set(VideoCaptureProperties.ConvertRgb, 0);
         }
 
@@ -1137,12 +1137,11 @@ namespace USBreezeViewer
             var com = "";
             foreach (var (name, id) in comPorts)
             {
-                var descriptor = name;
                 if (id.Contains(serialNum))
                 {
                     // The COM name is the text inside the first parentheses of the port's friendly
                     // name.
-                    com = descriptor.Split('(', ')')[1];
+                    com = name.Split('(', ')')[1];
                     break;
                 }
             }
