@@ -107,10 +107,10 @@ namespace USBreezeViewer
             buffer[bufferCounter++] = (byte)(parameters.Length * 2);
             foreach (ushort parameter in parameters)
             {
-                byte[] bFrame = BitConverter.GetBytes(parameter);
+                byte[] parameterBytes = BitConverter.GetBytes(parameter);
                 // For example, 0x0102 is sent as 01 02.
-                buffer[bufferCounter++] = bFrame[1];    //These are backwards,
-                buffer[bufferCounter++] = bFrame[0];    //Most Significant Byte first
+                buffer[bufferCounter++] = parameterBytes[1];    //These are backwards,
+                buffer[bufferCounter++] = parameterBytes[0];    //Most Significant Byte first
             }
             // The checksum goes into the last byte, which ComputeChecksum excludes from its sum.
             buffer[bufferCounter] = ComputeChecksum(buffer);

@@ -1129,9 +1129,9 @@ namespace USBreezeViewer
             var cameraPath = ((DirectShowDeviceList.DirectShowDevice) VideoSourceCombo.SelectedItem).DevicePath;
             // The serial number is taken from the device path between the second '#' and the last
             // '&'. GetFx3Firmware cuts at the last '#' instead.
-            var pFrom = cameraPath.LastIndexOf("&", StringComparison.Ordinal);
-            var pTo = cameraPath.IndexOf('#', cameraPath.IndexOf('#') + 1) + 1;
-            var serialNum = cameraPath.Substring(pTo, pFrom - pTo).ToUpper();
+            var serialEnd = cameraPath.LastIndexOf("&", StringComparison.Ordinal);
+            var serialStart = cameraPath.IndexOf('#', cameraPath.IndexOf('#') + 1) + 1;
+            var serialNum = cameraPath.Substring(serialStart, serialEnd - serialStart).ToUpper();
 
             // An empty string is returned when no port's ID contains the camera serial number.
             var com = "";
@@ -1626,9 +1626,9 @@ namespace USBreezeViewer
 
                 // Get camera serial number from DirectShow
                 var cameraPath = ((DirectShowDeviceList.DirectShowDevice)VideoSourceCombo.SelectedItem).DevicePath;
-                var pFrom = cameraPath.LastIndexOf("#", StringComparison.Ordinal);
-                var pTo = cameraPath.IndexOf('#', cameraPath.IndexOf('#') + 1) + 1;
-                var serialNum = cameraPath.Substring(pTo, pFrom - pTo).ToUpper();
+                var serialEnd = cameraPath.LastIndexOf("#", StringComparison.Ordinal);
+                var serialStart = cameraPath.IndexOf('#', cameraPath.IndexOf('#') + 1) + 1;
+                var serialNum = cameraPath.Substring(serialStart, serialEnd - serialStart).ToUpper();
 
                 var revision = "";
                 foreach (var (device, hwid) in cameraInfo)
